@@ -32,6 +32,7 @@ namespace dalrimex.History
             // "ReadDatabase", so both strings must point at the same schema.
             services.AddDbContext<HistoryDbContext>(opt => opt.UseNpgsql(connectionString, b => b.MigrationsAssembly("Persistence")), contextLifetime: ServiceLifetime.Scoped, optionsLifetime: ServiceLifetime.Scoped);
             services.AddDbContext<ReadHistoryDbContext>(opt => opt.UseNpgsql(readConnectionString, b => b.MigrationsAssembly("Persistence")), contextLifetime: ServiceLifetime.Scoped, optionsLifetime: ServiceLifetime.Scoped);
+            services.AddHttpContextAccessor();
 
             return services;
         }
