@@ -31,7 +31,10 @@ namespace dalrimex.History
             // Writes and migrations use the "Database" connection; the read context below uses
             // "ReadDatabase", so both strings must point at the same schema.
             services.AddDbContext<HistoryDbContext>(opt => opt.UseNpgsql(connectionString, b => b.MigrationsAssembly("Persistence")), contextLifetime: ServiceLifetime.Scoped, optionsLifetime: ServiceLifetime.Scoped);
-            services.AddDbContext<ReadHistoryDbContext>(opt => opt.UseNpgsql(readConnectionString, b => b.MigrationsAssembly("Persistence")), contextLifetime: ServiceLifetime.Scoped, optionsLifetime: ServiceLifetime.Scoped);
+            // Dynamic JSON lets the read context materialize History.Data from jsonb. The write
+            // context keeps a plain connection string, which UseHistory hands to Audit.NET with its
+            // password; a data source would drop the password from it.
+            services.AddDbContext<ReadHistoryDbContext>(opt => opt.UseNpgsql(readConnectionString, b => b.MigrationsAssembly("Persistence").ConfigureDataSource(d => d.EnableDynamicJson())), contextLifetime: ServiceLifetime.Scoped, optionsLifetime: ServiceLifetime.Scoped);
             services.AddHttpContextAccessor();
 
             return services;
