@@ -14,7 +14,7 @@ namespace dalrimex.History.Tests;
 [Collection("History")]
 public class ReadingTests(HistoryFixture fixture)
 {
-    private static readonly IModel ShopModel = new ShopContext(new DbContextOptionsBuilder().UseNpgsql().Options).Model;
+    private static readonly IModel ShopModel = new ShopContext(new DbContextOptionsBuilder<ShopContext>().UseNpgsql().Options).Model;
 
     private List<HistoryRow> Find(Func<Expression, Expression> predicate)
     {

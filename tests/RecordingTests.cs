@@ -11,7 +11,7 @@ public class RecordingTests(HistoryFixture fixture)
 {
     private static List<JsonElement> RowsMentioning(Guid id)
     {
-        using var connection = new NpgsqlConnection("Host=localhost;Username=postgres;Password=postgres;Database=history_tests");
+        using var connection = new NpgsqlConnection(HistoryFixture.Server + "history_tests");
         connection.Open();
         using var command = new NpgsqlCommand("SELECT data::text FROM history.history WHERE data::text LIKE @pattern", connection);
         command.Parameters.AddWithValue("pattern", $"%{id}%");
