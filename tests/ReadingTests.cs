@@ -49,8 +49,8 @@ public class ReadingTests(HistoryFixture fixture)
     [Fact]
     public async Task Ignored_foreign_keys_find_association_rows_by_the_remaining_key()
     {
-        var links = new[] { new OrderTag { OrderId = Guid.NewGuid(), TagId = Guid.NewGuid() } };
-        links = [.. links, new OrderTag { OrderId = links[0].OrderId, TagId = Guid.NewGuid() }];
+        var orderId = Guid.NewGuid();
+        var links = new[] { new OrderTag { OrderId = orderId, TagId = Guid.NewGuid() }, new OrderTag { OrderId = orderId, TagId = Guid.NewGuid() } };
         foreach (var link in links)
             await fixture.Save(shop => shop.Add(link));
 
