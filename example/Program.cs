@@ -70,7 +70,7 @@ app.MapGet("/orders/{id}/tags/history", (ShopContext shop, ReadHistoryDbContext 
 {
     var orderHistories = OrderHistories(shop.Model, read, id);
     var tagIds = orderHistories.SelectMany(h => h.GetEntriesByTableName("OrderTags")).Select(e => e.ColumnValues["TagId"].ToString()).Distinct();
-    return Find(read, entries => HistoryQueryHelpers.GetEntitiesHistoriesByAssociationExpression(
+    return ShopHistories.Find(read, entries => HistoryQueryHelpers.GetEntitiesHistoriesByAssociationExpression(
         typeof(Tag), shop.Model, orderHistories, StoreObjectIdentifier.Table("OrderTags", null), "TagId", entries)).Select(history =>
     {
         var historyDto = mapper.Map<HistoryDto>(history);
@@ -83,16 +83,6 @@ app.MapGet("/orders/{id}/tags/history", (ShopContext shop, ReadHistoryDbContext 
 app.Run();
 
 // The order's own histories and those of its tag links, oldest first.
-static List<HistoryRow> OrderHistories(IModel model, ReadHistoryDbContext read, Guid id) => Find(read, entries => Expression.OrElse(
-    JsonContains(entries, HistoryQueryHelpers.GetByTableAndPrimaryKeySpecs(typeof(Order), new { Id = id }, model)),
-    JsonContains(entries, HistoryQueryHelpers.GetByTableAndPrimaryKeySpecs(typeof(OrderTag), new { OrderId = id }, model, ["TagId"]))));
-
-static Expression JsonContains(Expression entries, string specs) => Expression.Call(HistoryQueryHelpers.EFFunctionsJsonContainsMethod,
-    Expression.Property(null, typeof(EF), "Functions"), entries, Expression.Constant(specs));
-
-static List<HistoryRow> Find(ReadHistoryDbContext read, Func<Expression, Expression> predicate)
-{
-    var parameter = Expression.Parameter(typeof(HistoryRow));
-    var body = predicate(HistoryQueryHelpers.GetHistoryEntriesPropertyExpression(parameter));
-    return read.Histories.Where(Expression.Lambda<Func<HistoryRow, bool>>(body, parameter)).OrderBy(h => h.InsertedDate).ToList();
-}
+static List<HistoryRow> OrderHistories(IModel model, ReadHistoryDbContext read, Guid id) => ShopHistories.Find(read, entries => Expression.OrElse(
+    ShopHistories.JsonContains(entries, HistoryQueryHelpers.GetByTableAndPrimaryKeySpecs(typeof(Order), new { Id = id }, model)),
+    ShopHistories.JsonContains(entries, HistoryQueryHelpers.GetByTableAndPrimaryKeySpecs(typeof(OrderTag), new { OrderId = id }, model, ["TagId"]))));

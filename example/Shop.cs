@@ -1,4 +1,8 @@
+using System.Linq.Expressions;
 using Audit.EntityFramework;
+using dalrimex.History.Application.Common.Helpers;
+using dalrimex.History.Persistence.DbContexts;
+using HistoryRow = dalrimex.History.Domain.Histories.History;
 using Microsoft.EntityFrameworkCore;
 
 public class Order
@@ -30,4 +34,20 @@ public class ShopContext(DbContextOptions<ShopContext> options) : AuditDbContext
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
         => modelBuilder.Entity<OrderTag>().HasKey(x => new { x.OrderId, x.TagId });
+}
+
+/// <summary>
+/// Runs a predicate built on a history's entries against the read context, oldest first.
+/// </summary>
+public static class ShopHistories
+{
+    public static Expression JsonContains(Expression entries, string specs) => Expression.Call(HistoryQueryHelpers.EFFunctionsJsonContainsMethod,
+        Expression.Property(null, typeof(EF), "Functions"), entries, Expression.Constant(specs));
+
+    public static List<HistoryRow> Find(ReadHistoryDbContext read, Func<Expression, Expression> predicate)
+    {
+        var parameter = Expression.Parameter(typeof(HistoryRow));
+        var body = predicate(HistoryQueryHelpers.GetHistoryEntriesPropertyExpression(parameter));
+        return read.Histories.Where(Expression.Lambda<Func<HistoryRow, bool>>(body, parameter)).OrderBy(h => h.InsertedDate).ToList();
+    }
 }

@@ -19,17 +19,11 @@ public class ReadingTests(HistoryFixture fixture)
     private List<HistoryRow> Find(Func<Expression, Expression> predicate)
     {
         using var scope = fixture.Services.CreateScope();
-        var parameter = Expression.Parameter(typeof(HistoryRow));
-        var body = predicate(HistoryQueryHelpers.GetHistoryEntriesPropertyExpression(parameter));
-        return scope.ServiceProvider.GetRequiredService<ReadHistoryDbContext>().Histories
-            .Where(Expression.Lambda<Func<HistoryRow, bool>>(body, parameter))
-            .OrderBy(h => h.InsertedDate).ToList();
+        return ShopHistories.Find(scope.ServiceProvider.GetRequiredService<ReadHistoryDbContext>(), predicate);
     }
 
     private List<HistoryRow> FindByKey(Type type, object entity, IEnumerable<string>? foreignKeysToIgnore = null)
-        => Find(entries => Expression.Call(HistoryQueryHelpers.EFFunctionsJsonContainsMethod,
-            Expression.Property(null, typeof(EF), "Functions"), entries,
-            Expression.Constant(HistoryQueryHelpers.GetByTableAndPrimaryKeySpecs(type, entity, ShopModel, foreignKeysToIgnore))));
+        => Find(entries => ShopHistories.JsonContains(entries, HistoryQueryHelpers.GetByTableAndPrimaryKeySpecs(type, entity, ShopModel, foreignKeysToIgnore)));
 
     [Fact]
     public async Task An_entitys_histories_are_found_by_table_and_key()
