@@ -3,6 +3,7 @@ using Microsoft.Extensions.Configuration;
 using AutoMapper;
 using System.Reflection;
 using dalrimex.History.Persistence.DbContexts;
+using dalrimex.History.Persistence.Configuration;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 using dalrimex.EntityFrameworkCore.Extensions;
@@ -25,8 +26,8 @@ namespace dalrimex.History
     {
         public static IServiceCollection AddHistory(this IServiceCollection services, IConfiguration configuration)
         {
-            string? connectionString = configuration.GetConnectionString("Database");
-            string? readConnectionString = configuration.GetConnectionString("ReadDatabase");
+            string? connectionString = configuration.GetConnectionString(Constants.ConnectionStringsName);
+            string? readConnectionString = configuration.GetConnectionString(Constants.ReadConnectionStringsName);
 
             // Writes and migrations use the "Database" connection; the read context below uses
             // "ReadDatabase", so both strings must point at the same schema.

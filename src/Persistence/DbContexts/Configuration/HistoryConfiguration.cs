@@ -1,4 +1,5 @@
 using dalrimex.History.Domain.Histories;
+using dalrimex.History.Persistence.Configuration;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 
@@ -17,23 +18,23 @@ namespace dalrimex.History.Persistence.DbContexts.Configuration
             // The database generates ids, so inserts from Audit.NET need not supply one.
             _ = builder.Property(t => t.Id).IsRequired()
                 .HasColumnName(Columns.Id)
-                .HasDefaultValueSql("uuid_generate_v4()");
+                .HasDefaultValueSql(Constants.Postgres.DefaultGuidValueSql);
 
             // Stored as UTC time with no time zone.
             _ = builder.Property(t => t.InsertedDate).IsRequired()
                 .HasColumnName(Columns.InsertedDate)
-                .HasDefaultValueSql("now() at time zone 'utc'");
+                .HasDefaultValueSql(Constants.Postgres.DefaultDateTimeValueSql);
 
             // jsonb holds the full serialized event; Audit.NET is configured to write its JSON
             // here.
             _ = builder.Property(t => t.Data).IsRequired()
                 .HasColumnName(Columns.Data)
-                .HasColumnType("jsonb");
+                .HasColumnType(Constants.Postgres.JsonBType);
         }
 
         internal struct Table
         {
-            public const string Schema = "history";
+            public const string Schema = Constants.Postgres.DefaultSchema;
             public const string Name = "History";
         }
 
