@@ -15,9 +15,9 @@ namespace dalrimex.History.Application.Common.Helpers;
 
 public static class HistoryQueryHelpers
 {
-    public readonly static string ActionAdded = DbContextHelper.GetStateName(Microsoft.EntityFrameworkCore.EntityState.Added);
-    public readonly static string ActionModified = DbContextHelper.GetStateName(Microsoft.EntityFrameworkCore.EntityState.Modified);
-    public readonly static string ActionDeleted = DbContextHelper.GetStateName(Microsoft.EntityFrameworkCore.EntityState.Deleted);
+    public readonly static string ActionAdded = DbContextHelper.GetStateName(EntityState.Added);
+    public readonly static string ActionModified = DbContextHelper.GetStateName(EntityState.Modified);
+    public readonly static string ActionDeleted = DbContextHelper.GetStateName(EntityState.Deleted);
 
     private const string EntriesPropertyPath = "Data.EntityFrameworkEvent.Entries";
     
@@ -25,7 +25,7 @@ public static class HistoryQueryHelpers
     /// Resolves Npgsql's EF.Functions.JsonContains so it can be called inside built expression
     /// trees and translated to jsonb containment.
     /// </summary>
-    public static MethodInfo EFFunctionsJsonContainsMethod { get { return typeof(Microsoft.EntityFrameworkCore.NpgsqlJsonDbFunctionsExtensions).GetMethod("JsonContains")!; } }
+    public static MethodInfo EFFunctionsJsonContainsMethod { get { return typeof(NpgsqlJsonDbFunctionsExtensions).GetMethod("JsonContains")!; } }
     public static string GetByTableAndPrimaryKeySpecs(Type type, object entity, IModel model, IEnumerable<string>? foreignKeysToIgnore = null)
     {
         var entityType = model.FindEntityType(type)!;
@@ -96,7 +96,7 @@ public static class HistoryQueryHelpers
             // The anonymous object only exposes Id, so this assumes the target entity's key is a
             // single property named Id.
             var jsonBFilter = Expression.Constant(GetByTableAndPrimaryKeySpecs(entityType, new { Id = id }, model, null));
-            var efFunctionExpression = Expression.Call(EFFunctionsJsonContainsMethod, Expression.Property(null, typeof(Microsoft.EntityFrameworkCore.EF), "Functions"), entriesPropertyExpression!, jsonBFilter);
+            var efFunctionExpression = Expression.Call(EFFunctionsJsonContainsMethod, Expression.Property(null, typeof(EF), "Functions"), entriesPropertyExpression, jsonBFilter);
             resultExpression = Expression.OrElse(resultExpression, efFunctionExpression);
         }
         
@@ -107,8 +107,7 @@ public static class HistoryQueryHelpers
     public static void MapEntityEntries<T>(Domain.Histories.History history, HistoryDto historyDto, string tableName, string idColumnName, T id, IMapper mapper)
     {
         var entries = history.GetEntriesByTableNameAndId(tableName, idColumnName, id)
-            .Select(entry => new { entry, entryDto = mapper.Map<EntryDto>(entry) })
-            .Select(b => (b.entry, b.entryDto)); 
+            .Select(entry => (entry, entryDto: mapper.Map<EntryDto>(entry)));
 
         foreach (var (entry, entryDto) in entries)
         {
