@@ -128,16 +128,16 @@ public static class HistoryQueryHelpers
         }
     }
     
-    public static void MapAssociationEntryDto(EntryDto entryDto, string propertyName, string assocationEntryAction, object associationValue)
+    public static void MapAssociationEntryDto(EntryDto entryDto, string propertyName, string associationEntryAction, object associationValue)
     {
         object? originalValue = null;
         object? newValue = null;
         
-        if (assocationEntryAction == ActionAdded)
+        if (associationEntryAction == ActionAdded)
         {
             newValue = associationValue; 
         }
-        else if (assocationEntryAction == ActionDeleted)
+        else if (associationEntryAction == ActionDeleted)
         {
             originalValue = associationValue;
         }
